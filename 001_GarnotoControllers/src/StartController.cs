@@ -82,10 +82,10 @@ namespace Garnoto.Controllers
 
         private static string GetFullSiteRoot(bool includeApplicationPath = true)
         {
-            var result = HttpContext.Current.Request.Url.Scheme + "://" +
-                         HttpContext.Current.Request.Url.Host + (HttpContext.Current.Request.Url.IsDefaultPort ? string.Empty
-                             : ":" + HttpContext.Current.Request.Url.Port) + (includeApplicationPath
-                             ? HttpContext.Current.Request.ApplicationPath
+            var result = System.Web.HttpContext.Current.Request.Url.Scheme + "://" +
+                         System.Web.HttpContext.Current.Request.Url.Host + (System.Web.HttpContext.Current.Request.Url.IsDefaultPort ? string.Empty
+                             : ":" + System.Web.HttpContext.Current.Request.Url.Port) + (includeApplicationPath
+                             ? System.Web.HttpContext.Current.Request.ApplicationPath
                              : null);
 
             if (result.EndsWith("/"))
@@ -94,10 +94,11 @@ namespace Garnoto.Controllers
             return result;
         }
 
-        public void Pdf(string customerId, string formId)
+        public ActionResult Pdf(string customerId, string formId)
         {
             ViewBag.customerId = customerId;
             ViewBag.formId = formId;
+            return View();
         }
     }
 }

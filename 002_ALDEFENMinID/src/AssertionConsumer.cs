@@ -109,7 +109,7 @@ namespace ALDEFEN.MinID
         aargs.Xml = Extensions.OuterXmlFormatted(samlResponse.ToXml());
       }
 
-      EventLogger.Log(EventLogger.Action.SSOResponse, samlResponse.IsSuccess() ? EventLogger.Result.Success : EventLogger.Result.Failure, Session.SessionIndex, samlResponse.Status);
+      EventLogger.Log(EventLogger.Action.SSOResponse, samlResponse.IsSuccess() ? EventLogger.Result.Success : EventLogger.Result.Failed, Session.SessionIndex, samlResponse.Status);
       var httpContext = HttpContext.Current;
       if (httpContext != null && httpContext.Session != null)
       {

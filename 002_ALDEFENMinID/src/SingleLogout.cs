@@ -124,7 +124,7 @@ namespace ALDEFEN.MinID
 
       var relayStateFromSession = RelayStateSession.Remove(relayState);
 
-      EventLogger.Log(EventLogger.Action.SLOResponse, logoutResponse.IsSuccess() ? EventLogger.Result.Success : EventLogger.Result.Failure, sessionIndex, logoutResponse.Status);
+      EventLogger.Log(EventLogger.Action.SLOResponse, logoutResponse.IsSuccess() ? EventLogger.Result.Success : EventLogger.Result.Failed, sessionIndex, logoutResponse.Status);
 
       return relayStateFromSession.ResourceURL;
     }

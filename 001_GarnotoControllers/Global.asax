@@ -1,0 +1,1 @@
+<%@ Application Inherits="Garnoto.MvcApplication" Language="C#" %>
