@@ -1,0 +1,137 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+namespace Tests
+{
+  // The site and the ID-porten stand-in, started as ./run.sh starts them, and ended when the tests are done.
+  public class Site : IDisposable
+  {
+    public const string Url = "http://127.0.0.1:8080/";
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+    private readonly Process _run;
+
+    public Site() : this("001_GarnotoControllers")
+    {
+    }
+
+    protected Site(string folder)
+    {
+      _run = Process.Start(new ProcessStartInfo("bash", "run.sh " + folder) { WorkingDirectory = Root, UseShellExecute = false });
+      for (var tries = 0; ; tries++)
+      {
+        try
+        {
+          if (new HttpClient().GetAsync(Url + "Start/Index").Result.IsSuccessStatusCode)
+            return;
+        }
+        catch (AggregateException) when (tries < 180)
+        {
+        }
+        Thread.Sleep(1000);
+      }
+    }
+
+    public void Dispose()
+    {
+      Process.Start("kill", _run.Id.ToString()).WaitForExit();
+      _run.WaitForExit();
+    }
+  }
+
+  // A browser's requests: cookies kept, redirects followed.
+  public class Browser
+  {
+    private readonly HttpClient _client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+
+    public HttpResponseMessage Get(string url)
+    {
+      return _client.GetAsync(url).Result;
+    }
+
+    public string Page(string url)
+    {
+      var response = Get(url);
+      Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+      return response.Content.ReadAsStringAsync().Result;
+    }
+
+    // Logs in from CheckSSOLogin.ashx through the ID-porten stand-in's form.
+    public HttpResponseMessage Login(string uid)
+    {
+      var form = Get(Site.Url + "CheckSSOLogin.ashx").RequestMessage.RequestUri;
+      Assert.StartsWith("http://127.0.0.1:8090/SSORedirect?SAMLRequest=", form.ToString());
+      return _client.PostAsync(form, new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("uid", uid) })).Result;
+    }
+  }
+
+  public class SiteTests : IClassFixture<Site>
+  {
+    private readonly Browser _browser = new Browser();
+
+    [Fact]
+    public void StartPageShowsTheLoginStateAndPreviewId()
+    {
+      var page = _browser.Page(Site.Url + "Start/Index?customerId=7&formId=3");
+      Assert.Contains("<dt>isLoggedIn</dt><dd>false</dd>", page);
+      Assert.Contains("<dt>formId</dt><dd>3</dd>", page);
+      Assert.Contains("<dt>apiUrl</dt><dd>http://127.0.0.1:8080/api/</dd>", page);
+      page = _browser.Page(Site.Url + "Start/Index?customerId=7&formId=3&preview=true");
+      Assert.Contains("<dt>previewId</dt><dd>3</dd>", page);
+      Assert.DoesNotContain("<dt>formId</dt>", page);
+    }
+
+    [Fact]
+    public void PdfShowsCustomerAndForm()
+    {
+      var page = _browser.Page(Site.Url + "Start/Pdf?customerId=7&formId=3");
+      Assert.Contains("<dt>customerId</dt><dd>7</dd>", page);
+      Assert.Contains("<dt>formId</dt><dd>3</dd>", page);
+    }
+
+    [Fact]
+    public void LoginThroughIdPortenLeavesTheLoginInTheSession()
+    {
+      var refresh = _browser.Login("12345678901");
+      Assert.Equal(Site.Url + "CheckSSOLogin.ashx", refresh.RequestMessage.RequestUri.ToString());
+      Assert.Contains("window.location = window.location;", refresh.Content.ReadAsStringAsync().Result);
+      Assert.Equal("//user already refreshed", _browser.Page(Site.Url + "CheckSSOLogin.ashx"));
+      Assert.Contains("<dt>isLoggedIn</dt><dd>true</dd>", _browser.Page(Site.Url + "Start/Index?customerId=7"));
+      Assert.StartsWith("Ver: ", _browser.Page(Site.Url + "AssertionConsumer.ashx?ver=1"));
+    }
+
+    [Fact]
+    public void FailedLoginEndsInAnError()
+    {
+      var error = _browser.Login("");
+      Assert.Equal(HttpStatusCode.InternalServerError, error.StatusCode);
+      Assert.StartsWith(Site.Url + "AssertionConsumer.ashx?SAMLart=", error.RequestMessage.RequestUri.ToString());
+      Assert.Contains("Could not get a valid SAMLResponse", error.Content.ReadAsStringAsync().Result);
+    }
+
+    [Fact]
+    public void SignoutFromTheSiteEndsAtTheStartPageLoggedOut()
+    {
+      _browser.Login("12345678901");
+      var start = _browser.Get(Site.Url + "Signout.ashx");
+      Assert.Equal(Site.Url, start.RequestMessage.RequestUri.ToString());
+      Assert.Contains("<dt>isLoggedIn</dt><dd>false</dd>", start.Content.ReadAsStringAsync().Result);
+    }
+
+    [Fact]
+    public void LogoutStartedAtIdPortenSignsOutAndAnswers()
+    {
+      _browser.Login("12345678901");
+      Assert.Equal("Logged out of ID-porten", _browser.Page("http://127.0.0.1:8090/IDPSloRedirect"));
+      Assert.Contains("<dt>isLoggedIn</dt><dd>false</dd>", _browser.Page(Site.Url + "Start/Index?customerId=7"));
+      var post = new HttpClient().PostAsync(Site.Url + "SingleLogout.ashx", new StringContent("")).Result;
+      Assert.Equal(HttpStatusCode.InternalServerError, post.StatusCode);
+      Assert.Contains("Method &#39;POST&#39; is not supported", post.Content.ReadAsStringAsync().Result);
+    }
+  }
+}
