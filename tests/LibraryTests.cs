@@ -5,6 +5,8 @@ using System.Web;
 using System.Xml;
 using ALDEFEN.MinID;
 using ALDEFEN.MinID.Core;
+using ComponentSpace.SAML2.Assertions;
+using ComponentSpace.SAML2.Protocols;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -107,6 +109,17 @@ namespace Tests
       Assert.Equal("http://127.0.0.1:8080/second", Config.Instance.EntityID);
       HttpContext.Current.Items[Config.RequestItemKey] = "first";
       Assert.Equal("http://127.0.0.1:8080/first", Config.Instance.EntityID);
+    }
+
+    [Fact]
+    public void VerifyRefusesASignedResponseAlteredAfterSigning()
+    {
+      Context("signature");
+      var response = new SAMLResponse { Issuer = new Issuer("idporten"), Status = new Status { StatusCode = new StatusCode { Code = "urn:oasis:names:tc:SAML:2.0:status:Success" } } }.ToXml();
+      MessageSignature.Sign(response);
+      MessageSignature.Verify(response);
+      response.SetAttribute("InResponseTo", "_forged");
+      Assert.Throws<Exception>(() => MessageSignature.Verify(response));
     }
   }
 }

@@ -22,6 +22,7 @@ namespace Tests
 
     protected Site(string folder)
     {
+      File.Delete(Path.Combine(Root, folder, "App_Data/aldefen.minid.log"));
       _run = Process.Start(new ProcessStartInfo("bash", "run.sh " + folder) { WorkingDirectory = Root, UseShellExecute = false });
       for (var tries = 0; ; tries++)
       {
@@ -132,6 +133,19 @@ namespace Tests
       var post = new HttpClient().PostAsync(Site.Url + "SingleLogout.ashx", new StringContent("")).Result;
       Assert.Equal(HttpStatusCode.InternalServerError, post.StatusCode);
       Assert.Contains("Method &#39;POST&#39; is not supported", post.Content.ReadAsStringAsync().Result);
+    }
+
+    [Fact]
+    public void EventLogHoldsTheStartupLoginLogoutAndRequestLines()
+    {
+      _browser.Login("12345678901");
+      _browser.Get(Site.Url + "Signout.ashx");
+      using (var log = new StreamReader(new FileStream(Path.Combine(Site.Root, "001_GarnotoControllers/App_Data/aldefen.minid.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+      {
+        var lines = log.ReadToEnd();
+        foreach (var line in new[] { "APPLICATION STARTUP", "[SSORequestInited] [Success]", "[SSOResponse] [Success]", "[SLORequestInited] [Success]", "[SLOResponse] [Success]", "Logger - Method GET for http://127.0.0.1:8080/Signout.ashx" })
+          Assert.Contains(line, lines);
+      }
     }
   }
 }

@@ -26,6 +26,15 @@ namespace ALDEFEN.MinID.Core {
 		public static Logger Logger { get; private set; }
 
 		public static void SetupLog4Net() {
+			var layout = new log4net.Layout.PatternLayout("%date %-5level %logger - %message%newline");
+			var appender = new log4net.Appender.FileAppender {
+				File = Config.Instance.EventLogFileName,
+				AppendToFile = true,
+				Layout = layout
+			};
+			appender.ActivateOptions();
+			log4net.Config.BasicConfigurator.Configure(appender);
+			((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.Level = log4net.Core.Level.All;
 		}
 
 		private const string LogFormat = "[{0}] ({4}) [{2}] [{3}] - SessionIndex: {5} - Message: {6}";

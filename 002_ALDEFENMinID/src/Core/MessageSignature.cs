@@ -113,6 +113,16 @@ namespace ALDEFEN.MinID.Core {
 		}
 
 		public static void Verify(XmlElement xmlElement) {
+			XmlElement signatureEl = GetSignatureElement(xmlElement);
+			if (signatureEl == null) {
+				return;
+			}
+
+			var signedXml = new SignedXml(xmlElement);
+			signedXml.LoadXml(signatureEl);
+			if (!signedXml.CheckSignature()) {
+				throw new Exception("The XML signature of " + xmlElement.LocalName + " is not valid.");
+			}
 		}
 	}
 }
