@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -24,18 +26,20 @@ namespace Tests
     {
       File.Delete(Path.Combine(Root, folder, "App_Data/aldefen.minid.log"));
       _run = Process.Start(new ProcessStartInfo("bash", "run.sh " + folder) { WorkingDirectory = Root, UseShellExecute = false });
-      for (var tries = 0; ; tries++)
+      for (var tries = 0; tries < 180 && !_run.HasExited; tries++)
       {
         try
         {
           if (new HttpClient().GetAsync(Url + "Start/Index").Result.IsSuccessStatusCode)
             return;
         }
-        catch (AggregateException) when (tries < 180)
+        catch (AggregateException)
         {
         }
         Thread.Sleep(1000);
       }
+      Dispose();
+      throw new TimeoutException("The site did not start: " + folder);
     }
 
     public void Dispose()
@@ -146,6 +150,47 @@ namespace Tests
         foreach (var line in new[] { "APPLICATION STARTUP", "[SSORequestInited] [Success]", "[SSOResponse] [Success]", "[SLORequestInited] [Success]", "[SLOResponse] [Success]", "Logger - Method GET for http://127.0.0.1:8080/Signout.ashx" })
           Assert.Contains(line, lines);
       }
+    }
+  }
+
+  // A copy of the site in the domain mode (isAd TRUE).
+  public class DomainSite : Site
+  {
+    public DomainSite() : base(Copy())
+    {
+    }
+
+    private static string Copy()
+    {
+      var folder = Path.Combine(Path.GetTempPath(), "garnoto-isad");
+      Process.Start("rm", "-rf " + folder).WaitForExit();
+      Process.Start("cp", "-r " + Path.Combine(Root, "001_GarnotoControllers") + " " + folder).WaitForExit();
+      var config = Path.Combine(folder, "Web.config");
+      File.WriteAllText(config, File.ReadAllText(config).Replace("key=\"isAd\" value=\"false\"", "key=\"isAd\" value=\"TRUE\""));
+      return folder;
+    }
+  }
+
+  public class DomainModeTests : IClassFixture<DomainSite>
+  {
+    private static string StartPage(string account)
+    {
+      var client = new HttpClient();
+      if (account != null)
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(account + ":x")));
+      return client.GetStringAsync(Site.Url + "Start/Index?customerId=1").Result;
+    }
+
+    [Fact]
+    public void StartPageShowsTheDomainUsersDisplayNameElseAccountName()
+    {
+      var page = StartPage("CORP\\list");
+      Assert.Contains("<dt>isLoggedIn</dt><dd>true</dd>", page);
+      Assert.Contains("<dt>username</dt><dd>Mailing List Manager</dd>", page);
+      Assert.Contains("<dt>username</dt><dd>jdoe</dd>", StartPage("CORP\\jdoe"));
+      page = StartPage(null);
+      Assert.Contains("<dt>isLoggedIn</dt><dd>false</dd>", page);
+      Assert.DoesNotContain("<dt>username</dt>", page);
     }
   }
 }
