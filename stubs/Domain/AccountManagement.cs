@@ -6,19 +6,14 @@ namespace System.DirectoryServices.AccountManagement
 {
   public enum ContextType
   {
-    Machine,
-    Domain,
-    ApplicationDirectory
+    Domain
   }
 
   public class PrincipalContext
   {
     public PrincipalContext(ContextType contextType)
     {
-      ContextType = contextType;
     }
-
-    public ContextType ContextType { get; }
   }
 
   public class UserPrincipal
