@@ -17,6 +17,7 @@ namespace Tests
     public const string Url = "http://127.0.0.1:8080/";
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     private readonly Process _run;
+    public readonly string EventLog;
 
     public Site() : this("001_GarnotoControllers")
     {
@@ -24,7 +25,8 @@ namespace Tests
 
     protected Site(string folder)
     {
-      File.Delete(Path.Combine(Root, folder, "App_Data/aldefen.minid.log"));
+      EventLog = Path.Combine(Root, folder, "App_Data/aldefen.minid.log");
+      File.Delete(EventLog);
       _run = Process.Start(new ProcessStartInfo("bash", "run.sh " + folder) { WorkingDirectory = Root, UseShellExecute = false });
       for (var tries = 0; tries < 180 && !_run.HasExited; tries++)
       {
@@ -46,6 +48,23 @@ namespace Tests
     {
       Process.Start("kill", _run.Id.ToString()).WaitForExit();
       _run.WaitForExit();
+    }
+
+    public string ReadEventLog()
+    {
+      using (var log = new StreamReader(new FileStream(EventLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+        return log.ReadToEnd();
+    }
+
+    // A copy of the site with one change to its Web.config.
+    protected static string Copy(string name, string setting, string changed)
+    {
+      var folder = Path.Combine(Path.GetTempPath(), name);
+      Process.Start("rm", "-rf " + folder).WaitForExit();
+      Process.Start("cp", "-r " + Path.Combine(Root, "001_GarnotoControllers") + " " + folder).WaitForExit();
+      var config = Path.Combine(folder, "Web.config");
+      File.WriteAllText(config, File.ReadAllText(config).Replace(setting, changed));
+      return folder;
     }
   }
 
@@ -78,6 +97,12 @@ namespace Tests
   public class SiteTests : IClassFixture<Site>
   {
     private readonly Browser _browser = new Browser();
+    private readonly Site _site;
+
+    public SiteTests(Site site)
+    {
+      _site = site;
+    }
 
     [Fact]
     public void StartPageShowsTheLoginStateAndPreviewId()
@@ -126,6 +151,12 @@ namespace Tests
       var start = _browser.Get(Site.Url + "Signout.ashx");
       Assert.Equal(Site.Url, start.RequestMessage.RequestUri.ToString());
       Assert.Contains("<dt>isLoggedIn</dt><dd>false</dd>", start.Content.ReadAsStringAsync().Result);
+
+      // ID-porten's LogoutResponse arriving in a session that no longer holds its relay state ends at the site root.
+      var noSession = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+      var idPorten = noSession.GetAsync(Site.Url + "Signout.ashx").Result.Headers.Location;
+      var logoutResponse = noSession.GetAsync(idPorten).Result.Headers.Location;
+      Assert.Equal(Site.Url, new Uri(new Uri(Site.Url), noSession.GetAsync(logoutResponse).Result.Headers.Location).ToString());
     }
 
     [Fact]
@@ -144,30 +175,17 @@ namespace Tests
     {
       _browser.Login("12345678901");
       _browser.Get(Site.Url + "Signout.ashx");
-      using (var log = new StreamReader(new FileStream(Path.Combine(Site.Root, "001_GarnotoControllers/App_Data/aldefen.minid.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-      {
-        var lines = log.ReadToEnd();
-        foreach (var line in new[] { "APPLICATION STARTUP", "[SSORequestInited] [Success]", "[SSOResponse] [Success]", "[SLORequestInited] [Success]", "[SLOResponse] [Success]", "Logger - Method GET for http://127.0.0.1:8080/Signout.ashx" })
-          Assert.Contains(line, lines);
-      }
+      var lines = _site.ReadEventLog();
+      foreach (var line in new[] { "APPLICATION STARTUP", "[SSORequestInited] [Success]", "[SSOResponse] [Success]", "[SLORequestInited] [Success]", "[SLOResponse] [Success]", "Logger - Method GET for http://127.0.0.1:8080/Signout.ashx" })
+        Assert.Contains(line, lines);
     }
   }
 
   // A copy of the site in the domain mode (isAd TRUE).
   public class DomainSite : Site
   {
-    public DomainSite() : base(Copy())
+    public DomainSite() : base(Copy("garnoto-isad", "key=\"isAd\" value=\"false\"", "key=\"isAd\" value=\"TRUE\""))
     {
-    }
-
-    private static string Copy()
-    {
-      var folder = Path.Combine(Path.GetTempPath(), "garnoto-isad");
-      Process.Start("rm", "-rf " + folder).WaitForExit();
-      Process.Start("cp", "-r " + Path.Combine(Root, "001_GarnotoControllers") + " " + folder).WaitForExit();
-      var config = Path.Combine(folder, "Web.config");
-      File.WriteAllText(config, File.ReadAllText(config).Replace("key=\"isAd\" value=\"false\"", "key=\"isAd\" value=\"TRUE\""));
-      return folder;
     }
   }
 
@@ -191,6 +209,30 @@ namespace Tests
       page = StartPage(null);
       Assert.Contains("<dt>isLoggedIn</dt><dd>false</dd>", page);
       Assert.DoesNotContain("<dt>username</dt>", page);
+    }
+  }
+
+  // A copy of the site whose SP certificate is named by its thumbprint alone.
+  public class ThumbprintSite : Site
+  {
+    public ThumbprintSite() : base(Copy("garnoto-thumbprint", "name=\"CertificateFileName\" serializeAs=\"String\"><value>~/App_Data/sp.p12<", "name=\"CertificateThumbprint\" serializeAs=\"String\"><value>833AF5BFA206F2A11F2979CF48F94B2800621BEA<"))
+    {
+    }
+  }
+
+  public class ThumbprintTests : IClassFixture<ThumbprintSite>
+  {
+    private readonly ThumbprintSite _site;
+
+    public ThumbprintTests(ThumbprintSite site)
+    {
+      _site = site;
+    }
+
+    [Fact]
+    public void StartupValidationAcceptsACertificateThumbprintAlone()
+    {
+      Assert.Contains("APPLICATION STARTUP", _site.ReadEventLog());
     }
   }
 }

@@ -46,15 +46,15 @@ namespace Garnoto.Controllers
 
                 if (userContext != null)
                 {
-                    var userPrincipal = UserPrincipal.FindByIdentity(userContext, User.Identity.Name);
-
-                    if (userPrincipal != null)
-                    {
-                        if (!string.IsNullOrEmpty(userPrincipal.DisplayName))
+                    using (userContext)
+                    using (var userPrincipal = UserPrincipal.FindByIdentity(userContext, User.Identity.Name))
+                        if (userPrincipal != null)
                         {
-                            username = userPrincipal.DisplayName;
+                            if (!string.IsNullOrEmpty(userPrincipal.DisplayName))
+                            {
+                                username = userPrincipal.DisplayName;
+                            }
                         }
-                    }
                 }
 
                 if (!string.IsNullOrEmpty(username))

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Web;
 using System.Web.Hosting;
@@ -143,6 +143,6 @@ namespace ALDEFEN.MinID
     private static Config _fallbackConfig;
     private string _certificateFileName;
 
-    private static Dictionary<string, Config> _configs = new Dictionary<string, Config>();
+    private static ConcurrentDictionary<string, Config> _configs = new ConcurrentDictionary<string, Config>();
   }
 }

@@ -126,7 +126,7 @@ namespace ALDEFEN.MinID
 
       EventLogger.Log(EventLogger.Action.SLOResponse, logoutResponse.IsSuccess() ? EventLogger.Result.Success : EventLogger.Result.Failed, sessionIndex, logoutResponse.Status);
 
-      return relayStateFromSession.ResourceURL;
+      return relayStateFromSession?.ResourceURL ?? request.ApplicationPath;
     }
 
   }

@@ -9,14 +9,19 @@ namespace System.DirectoryServices.AccountManagement
     Domain
   }
 
-  public class PrincipalContext
+  public class PrincipalContext : IDisposable
   {
     public PrincipalContext(ContextType contextType)
     {
     }
+
+    // No directory connection is held here.
+    public void Dispose()
+    {
+    }
   }
 
-  public class UserPrincipal
+  public class UserPrincipal : IDisposable
   {
     public string DisplayName { get; private set; }
 
@@ -34,6 +39,10 @@ namespace System.DirectoryServices.AccountManagement
           return new UserPrincipal { DisplayName = fields[4].Split(',')[0] };
       }
       return null;
+    }
+
+    public void Dispose()
+    {
     }
   }
 }

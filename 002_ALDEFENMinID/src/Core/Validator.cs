@@ -35,11 +35,11 @@ namespace ALDEFEN.MinID.Core {
 				throw new ConfigurationErrorsException("'AssertionConsumerUrl' is not set in aldefen.minid.spmeta.config");
 			}
 
-			if (string.IsNullOrEmpty(Config.Instance.CertificateFileName)) {
+			if (string.IsNullOrEmpty(Config.Instance.CertificateThumbprint) && string.IsNullOrEmpty(Config.Instance.CertificateFileName)) {
 				throw new ConfigurationErrorsException("'CertificateFileName' is not set in web.config");
 			}
 
-			if (string.IsNullOrEmpty(Config.Instance.CertificatePassword)) {
+			if (string.IsNullOrEmpty(Config.Instance.CertificateThumbprint) && string.IsNullOrEmpty(Config.Instance.CertificatePassword)) {
 				throw new ConfigurationErrorsException("'CertificatePassword' is not set in web.config");
 			}
 		}
