@@ -17,7 +17,7 @@ namespace Tests
     public const string Url = "http://127.0.0.1:8080/";
     public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     private readonly Process _run;
-    public readonly string EventLog;
+    private readonly string _eventLog;
 
     public Site() : this("001_GarnotoControllers")
     {
@@ -25,8 +25,8 @@ namespace Tests
 
     protected Site(string folder)
     {
-      EventLog = Path.Combine(Root, folder, "App_Data/aldefen.minid.log");
-      File.Delete(EventLog);
+      _eventLog = Path.Combine(Root, folder, "App_Data/aldefen.minid.log");
+      File.Delete(_eventLog);
       _run = Process.Start(new ProcessStartInfo("bash", "run.sh " + folder) { WorkingDirectory = Root, UseShellExecute = false });
       for (var tries = 0; tries < 180 && !_run.HasExited; tries++)
       {
@@ -52,7 +52,7 @@ namespace Tests
 
     public string ReadEventLog()
     {
-      using (var log = new StreamReader(new FileStream(EventLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+      using (var log = new StreamReader(new FileStream(_eventLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
         return log.ReadToEnd();
     }
 
