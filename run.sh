@@ -3,8 +3,8 @@
 # FastCGI server, beside the ID-porten stand-in on 127.0.0.1:8090. Ctrl-C, or ending this script, ends all three.
 set -e
 cd "$(dirname "$0")"
-site=$(realpath "${1:-001_GarnotoControllers}")
-dotnet build 001_GarnotoControllers/Garnoto.csproj -nologo -v q
+site=$(realpath "${1:-Garnoto}")
+dotnet build Garnoto/Garnoto.csproj -nologo -v q
 dotnet build stubs/IdPorten/IdPorten.csproj -nologo -v q
 run=$(mktemp -d)
 cat > "$run/nginx.conf" <<CONF

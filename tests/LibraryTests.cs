@@ -31,7 +31,7 @@ namespace Tests
         c.EventLogFileName = "aldefen.minid.log";
         c.EntityID = "http://127.0.0.1:8080/" + configuration;
         c.AssertionConsumerService = "http://127.0.0.1:8080/AssertionConsumer.ashx";
-        c.CertificateFileName = Path.Combine(Site.Root, "001_GarnotoControllers/App_Data/sp.p12");
+        c.CertificateFileName = Path.Combine(Site.Root, "Garnoto/App_Data/sp.p12");
         c.CertificatePassword = "garnoto";
         c.ArtifactResolverUrl = "http://127.0.0.1:8090/ArtifactResolver";
         c.SLRedirectUrl = "http://127.0.0.1:8090/IDPSloRedirect";

@@ -19,7 +19,7 @@ namespace Tests
     private readonly Process _run;
     private readonly string _eventLog;
 
-    public Site() : this("001_GarnotoControllers")
+    public Site() : this("Garnoto")
     {
     }
 
@@ -61,7 +61,7 @@ namespace Tests
     {
       var folder = Path.Combine(Path.GetTempPath(), name);
       Process.Start("rm", "-rf " + folder).WaitForExit();
-      Process.Start("cp", "-r " + Path.Combine(Root, "001_GarnotoControllers") + " " + folder).WaitForExit();
+      Process.Start("cp", "-r " + Path.Combine(Root, "Garnoto") + " " + folder).WaitForExit();
       var config = Path.Combine(folder, "Web.config");
       File.WriteAllText(config, File.ReadAllText(config).Replace(setting, changed));
       return folder;
