@@ -86,13 +86,12 @@ namespace ALDEFEN.MinID
         aargs.digitalContactInfoStatus = GetFirstChildValueOfAttributeWithName<string>(assertion, "DigitalContactInfoStatus");
         aargs.Xml = Extensions.OuterXmlFormatted(assertion.ToXml());
         aargs.sessionIndex = assertion.GetAuthenticationStatements()[0].SessionIndex;
-        var encodedRelayState = relayState;
-        var returnUrlWithRelayState = Manager.Instance.DecodeRelayState(encodedRelayState);
-        var x = new XmlDocument();
-        x.XmlResolver = null;
-        x.LoadXml(returnUrlWithRelayState);
-        aargs.returnUrl = HttpUtility.UrlDecode(x.SelectSingleNode("//r")?.InnerText);
-        var relayStateFromXml = x.SelectSingleNode("//_")?.InnerText;
+        var returnUrlWithRelayState = Manager.Instance.DecodeRelayState(relayState);
+        var relayStateDoc = new XmlDocument();
+        relayStateDoc.XmlResolver = null;
+        relayStateDoc.LoadXml(returnUrlWithRelayState);
+        aargs.returnUrl = HttpUtility.UrlDecode(relayStateDoc.SelectSingleNode("//r")?.InnerText);
+        var relayStateFromXml = relayStateDoc.SelectSingleNode("//_")?.InnerText;
         if (!string.IsNullOrWhiteSpace(relayStateFromXml))
           relayStateFromXml = HttpUtility.UrlDecode(relayStateFromXml);
         aargs.RelayState = relayStateFromXml;
@@ -144,8 +143,7 @@ namespace ALDEFEN.MinID
       doc.LoadXml(assertion.OuterXml);
       var nsmgr = new XmlNamespaceManager(doc.NameTable);
       nsmgr.AddNamespace("saml", SAMLIdentifiers.ASSERTION_NAMESPACE);
-      var node = doc.SelectSingleNode(string.Format("//saml:{0}", nodeName), nsmgr);
-      return node;
+      return doc.SelectSingleNode(string.Format("//saml:{0}", nodeName), nsmgr);
     }
   }
 }

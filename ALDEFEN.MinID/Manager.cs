@@ -173,12 +173,11 @@ namespace ALDEFEN.MinID
       if (!inited)
         return null;
       
-      var symmetricAlgorithm = new RijndaelManaged
+      return new RijndaelManaged
       {
         Key = Convert.FromBase64String(Config.Instance.SymAlgKey),
         IV = Convert.FromBase64String(Config.Instance.SymAlgIV),
       };
-      return symmetricAlgorithm;
     }
   }
 }

@@ -44,7 +44,7 @@ namespace ALDEFEN.MinID.Core {
 		}
 
 		public static void Log(Action action, Result result, string sessionIndex, string message) {
-			var session = "no_session";
+			var session = Session.NoSession;
 			if (HttpContext.Current.Session != null) session = HttpContext.Current.Session.SessionID;
 			log.Info(string.Format(LogFormat, session, DateTime.Now, action, result, HttpContext.Current.Request.UserHostAddress, sessionIndex, message));
 		}

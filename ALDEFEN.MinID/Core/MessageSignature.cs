@@ -63,7 +63,7 @@ namespace ALDEFEN.MinID.Core {
 
 		public static void Sign(XmlElement xmlElement) {
 			X509Certificate2 certificate = GetCertificate();
-			ComponentSpace.SAML2.Protocols.SAMLMessageSignature.Generate(xmlElement, certificate.PrivateKey, certificate);
+			SAMLMessageSignature.Generate(xmlElement, certificate.PrivateKey, certificate);
 		}
 
 		public static XmlElement GetSignatureElement(XmlElement xmlElement) {

@@ -6,10 +6,8 @@ using System.Xml;
 
 namespace ALDEFEN.MinID.Core {
 	public static class spMeta {
-		// Fields
 		private const string filenameFormat = "~/aldefen.minid.spmeta{0}.config";
 
-		// Properties
 		public static string EntityID {
 			get {
 				return GetAttributeValue("EntityDescriptor", "entityID");
@@ -28,12 +26,11 @@ namespace ALDEFEN.MinID.Core {
 			}
 		}
 
-		// Methods
 		private static string GetAttributeValue(string nodeName, string attribute) {
 			XmlDocument doc = GetDoc();
-			XmlNamespaceManager nsmrg = new XmlNamespaceManager(doc.NameTable);
-			nsmrg.AddNamespace("ns", "urn:oasis:names:tc:SAML:2.0:metadata");
-			return doc.SelectSingleNode("//ns:" + nodeName, nsmrg).Attributes[attribute].Value;
+			XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
+			nsmgr.AddNamespace("ns", "urn:oasis:names:tc:SAML:2.0:metadata");
+			return doc.SelectSingleNode("//ns:" + nodeName, nsmgr).Attributes[attribute].Value;
 		}
 
 		private static XmlDocument GetDoc() {

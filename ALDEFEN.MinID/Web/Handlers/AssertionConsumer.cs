@@ -6,7 +6,6 @@ using System.Web.SessionState;
 
 namespace ALDEFEN.MinID.Web.Handlers {
 	public class AssertionConsumer : IHttpHandler, IRequiresSessionState {
-		// Methods
 		public void ProcessRequest(HttpContext context) {
 			if (!string.IsNullOrEmpty(context.Request.QueryString["ver"])) {
 				context.Response.Write(string.Format("Ver: {0}", FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion));
@@ -20,7 +19,6 @@ namespace ALDEFEN.MinID.Web.Handlers {
 			}
 		}
 
-		// Properties
 		public bool IsReusable {
 			get {
 				return false;

@@ -5,16 +5,14 @@ using System.Web;
 
 namespace ALDEFEN.MinID.Web.Modules {
 	public class Logger : IHttpModule {
-		// Fields
 		private static readonly ILog log = LogManager.GetCurrentClassLogger();
 
-		// Methods
 		public void Dispose() {
 		}
 
 		public void Init(HttpApplication context) {
-			context.BeginRequest += new EventHandler(this.context_BeginRequest);
-			context.Error += new EventHandler(this.context_Error);
+			context.BeginRequest += context_BeginRequest;
+			context.Error += context_Error;
 			log.Debug("Module inited");
 		}
 
@@ -24,7 +22,6 @@ namespace ALDEFEN.MinID.Web.Modules {
 		}
 
 		private void context_BeginRequest(object sender, EventArgs e) {
-			HttpApplication application = sender as HttpApplication;
 			StringBuilder builder = new StringBuilder();
 			foreach (string str in HttpContext.Current.Request.Form.AllKeys) {
 				builder.Append(string.Format("\n{0} = {1}", str, HttpContext.Current.Request.Form[str]));
